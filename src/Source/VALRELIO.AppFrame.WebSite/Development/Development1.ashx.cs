@@ -56,12 +56,12 @@ namespace VALRELIO.AppFrame.WebSite.Development
         private bool saveLoginInfo(HttpContext context, string devConfig, int iLanguage,string sUserCode,string sUserName)
         {
             string sPathSource = context.Server.MapPath(".");
-            sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf("\\"));
-            sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf("\\"));
-            string sConfigFile = string.Format("{0}\\Biz\\biz.{1}.config",sPathSource, devConfig.Trim());
-            string sToPath = string.Format("{0}\\Biz\\biz.config", sPathSource);
+            sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf(Path.DirectorySeparatorChar));
+            sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf(Path.DirectorySeparatorChar));
+            string sConfigFile = Path.Combine(sPathSource, "Biz", string.Format("biz.{0}.config", devConfig.Trim()));
+            string sToPath = Path.Combine(sPathSource, "Biz", "biz.config");
             bool bIISReset = false;
-            string sFile = context.Server.MapPath(".") + "\\Development.xml";
+            string sFile = Path.Combine(context.Server.MapPath("."), "Development.xml");
             XmlDocument xDocConfig = new XmlDocument();
             xDocConfig.Load(sFile);
             XmlNodeList xNodes;
@@ -90,7 +90,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
             for (i = 0; i < xNodes.Count; i++)
             {
                 XmlElement xdev = (XmlElement)xNodes[i];
-                if (xdev.GetAttribute("selected") != null && xdev.GetAttribute("value") == devConfig)
+                if (xdev.GetAttribute("selected") == "1" && xdev.GetAttribute("value") == devConfig)
                 {
                     assignDevConfig = false;
                 }
@@ -258,7 +258,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
         private void ChangeModule(HttpContext context)
         {
             string moduleCode = context.Request["moduleCode"];            
-            string sFile = context.Server.MapPath(".") + "\\Development.xml";
+            string sFile = Path.Combine(context.Server.MapPath("."), "Development.xml");
             XmlDocument xDocConfig = new XmlDocument();
             xDocConfig.Load(sFile);
 
@@ -288,7 +288,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
             
             int iCount = int.Parse(det.Tables[0].Rows[0]["F_COUNT"].ToString())+1;
 
-            string testCaseFileName = context.Server.MapPath(".") + "\\" + context.Request["testCaseFileName"];         
+            string testCaseFileName = context.Server.MapPath(".") + Path.DirectorySeparatorChar + context.Request["testCaseFileName"];         
             XmlDocument xDocTestCase = new XmlDocument();
             xDocTestCase.Load(testCaseFileName);
             

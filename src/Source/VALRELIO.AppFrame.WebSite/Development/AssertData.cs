@@ -12,10 +12,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.IO;
 
-using VALRELIO.AppFrame.Business;
-using VALRELIO.AppFrame.BizService;
 using VALRELIO.Services.Identification;
-using VALRELIO.Services.Identification.Client;
 using VALRELIO.Runtime.DataService;
 
 namespace VALRELIO.AppFrame.WebSite.Development
@@ -110,8 +107,8 @@ namespace VALRELIO.AppFrame.WebSite.Development
                                     ds.Tables[0].Rows[j][strIDKeyName].ToString());
                             }                            
                         }
-                        string strFile = sDataFileDir 
-                            + string.Format("\\DataFile_{0}_{1}.xml", strTable, fileNameExt);
+                        string strFile = Path.Combine(sDataFileDir 
+                            , string.Format("DataFile_{0}_{1}.xml", strTable, fileNameExt));
                         string strKeyName = nodeTables[i].Attributes["key"].Value;
                         Hashtable htDrAdds = new Hashtable();
                         if (!File.Exists(strFile))
@@ -242,7 +239,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                                 htUserCheck.Add(aryUserCheck[i], null);
                             }
                         }
-                        string strAssertFile = string.Format("{0}\\AssertData", sDataFileDir);
+                        string strAssertFile = Path.Combine(sDataFileDir, "AssertData");
                         foreach (DictionaryEntry item in parameters)
                         {
                             strAssertFile = strAssertFile + "_" + item.Value.ToString();
