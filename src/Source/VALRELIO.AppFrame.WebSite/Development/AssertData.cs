@@ -514,7 +514,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                                         {
                                             strEntry = nodeAssertDataChild.Attributes["field"].Value;
                                             
-                                            if (htEntrys.ContainsKey(strEntry))
+                                            if (htEntrys.ContainsKey(strEntry) && ((List<string>)htEntrys[strEntry])[1] != null)
                                             {
                                                 strRlt += string.Format("\r\n记录 {0} 的字段 {1} 的内容应该为空，但结果却是 {2}。", sKeyValue, strEntry, ((List<string>)htEntrys[strEntry])[1]);
                                             }

@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Xml;
 using VALRELIO.Runtime.GSql;
+using System.Collections;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.IO;
@@ -183,6 +184,9 @@ namespace VALRELIO.AppFrame.WebSite.Development
                 case "StartProcess":
                     StartProcess(context);
                     break;
+                case "AssertData":
+                    AssertData(context);
+                    break;
                 default:
                     break;
             }
@@ -348,7 +352,25 @@ namespace VALRELIO.AppFrame.WebSite.Development
         {
         }
 
-        private void AssertData(HttpContext context) { }
+        private void AssertData(HttpContext context) 
+        {
+            string testCaseFileName = context.Server.MapPath(".") + Path.DirectorySeparatorChar + context.Request["testCaseFileName"];
+            XmlDocument xDocTestCase = new XmlDocument();
+            xDocTestCase.Load(testCaseFileName);
+
+            Hashtable parameters = new Hashtable();
+            foreach (string sKey in context.Request.Params.AllKeys)
+            {
+                if (sKey != null && sKey.StartsWith("$"))
+                {
+                    parameters[sKey] = context.Request[sKey];
+                }
+            }
+            context.Response.Write(global::VALRELIO.AppFrame.WebSite.Development.AssertData.AssertDataContent(
+                (XmlElement)xDocTestCase.DocumentElement.SelectSingleNode("//assertTables"),
+                (XmlElement)xDocTestCase.DocumentElement.SelectSingleNode("//assertData"),
+                Path.GetDirectoryName(testCaseFileName), parameters));
+        }
 
         private void GetUserLinkID(HttpContext context) 
         {
