@@ -20,6 +20,7 @@ namespace VALRELIO.AppFrame.WebSite.Tests
         {
             this.site = site;
             client = site.NewClient();
+            site.Call(client, "Function=Login", "userCode=admin", "language=9", "devConfig=dev");
         }
 
         private void Exec(string sSQL)
@@ -131,6 +132,7 @@ namespace VALRELIO.AppFrame.WebSite.Tests
             CreateTable("faults");
             WriteCase("faults", "<assert value='$ID>first$'><equal field='F_NAME' value='first'/></assert>");
             Check("faults");
+            Assert.Equal("\r\n记录 1 没有变化。", Check("faults"));
             Exec("UPDATE faults SET F_NAME='changed' WHERE F_ID=2");
             Assert.StartsWith("\r\n记录 1 没有变化。", Check("faults"));
 

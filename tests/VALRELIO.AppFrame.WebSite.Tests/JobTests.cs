@@ -109,11 +109,13 @@ namespace VALRELIO.AppFrame.WebSite.Tests
         }
 
         [Fact]
-        public void ExecSQLRunsTheStatement()
+        public void ExecSQLRunsTheStatementOnlyOnceLoggedIn()
         {
             HttpClient client = site.NewClient();
-            Assert.Contains("<Result />", site.Call(client, "Function=ExecSQL", "conName=valrelio_org",
-                "sql=INSERT INTO T_ORG_USER VALUES (9, 'zhaoliu', '赵六', 2, NULL, 1)"));
+            string sInsert = "sql=INSERT INTO T_ORG_USER VALUES (9, 'zhaoliu', '赵六', 2, NULL, 1)";
+            Assert.Equal("", site.Call(client, "Function=ExecSQL", "conName=valrelio_org", sInsert));
+            site.Call(client, "Function=Login", "userCode=admin", "language=9", "devConfig=dev");
+            Assert.Contains("<Result />", site.Call(client, "Function=ExecSQL", "conName=valrelio_org", sInsert));
             Assert.Contains("<Result userName=\"赵六\" />", site.Call(client, "Function=GetUserName", "userCode=zhaoliu"));
         }
 
@@ -130,6 +132,10 @@ namespace VALRELIO.AppFrame.WebSite.Tests
             Assert.Equal("fixed", ((XmlElement)xNodes[0]).GetAttribute("destUserCode"));
             // the three active users, each once
             Assert.Equal(new[] { "admin", "lisi", "zhangsan" }, xNodes.Cast<XmlElement>().Skip(1).Select(x => x.GetAttribute("destUserCode")).OrderBy(s => s));
+
+            File.WriteAllText(Path.Combine(site.SiteDir, "Development", "participators.xml"),
+                "<testCase><userInfo userCode='a'/><userInfo userCode='b'/><userInfo userCode='c'/><userInfo userCode='d'/></testCase>");
+            Assert.Contains("Not enough active users for the participators.", site.Call(site.NewClient(), "Function=GetWorkflowParticipator", "testCaseFileName=participators.xml"));
         }
     }
 }

@@ -431,7 +431,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                             string sKeyValue 
                                 = EqualValue(nodeAssertDatas[i].Attributes["value"].Value,
                                     htValueIDList, parameters);
-                            Hashtable htRecord = (Hashtable)htAssert[strTable];
+                            Hashtable htRecord = (Hashtable)htAssert[strTable] ?? new Hashtable();
                             bool bRecordModified = htRecord.ContainsKey("+" + sKeyValue);
                             Hashtable htEntrys = bRecordModified 
                                 ? (Hashtable)htRecord["+" + sKeyValue]

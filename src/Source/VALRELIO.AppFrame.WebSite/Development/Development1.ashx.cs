@@ -59,7 +59,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
             string sPathSource = context.Server.MapPath(".");
             sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf(Path.DirectorySeparatorChar));
             sPathSource = sPathSource.Substring(0, sPathSource.LastIndexOf(Path.DirectorySeparatorChar));
-            string sConfigFile = Path.Combine(sPathSource, "Biz", string.Format("biz.{0}.config", devConfig.Trim()));
+            string sConfigFile = Path.Combine(sPathSource, "Biz", string.Format("biz.{0}.config", Path.GetFileName(devConfig.Trim())));
             string sToPath = Path.Combine(sPathSource, "Biz", "biz.config");
             bool bIISReset = false;
             string sFile = Path.Combine(context.Server.MapPath("."), "Development.xml");
@@ -317,6 +317,10 @@ namespace VALRELIO.AppFrame.WebSite.Development
 
                         if (xNodesUserInfo[i].Attributes["fix"] == null || xNodesUserInfo[i].Attributes["fix"].Value != "1")
                         {
+                            if (aryNumber.Count >= iCount - 1)
+                            {
+                                throw new InvalidOperationException("Not enough active users for the participators.");
+                            }
                             Random ran = new Random();
                             int RandKey = ran.Next(iCount);
 
@@ -391,6 +395,11 @@ namespace VALRELIO.AppFrame.WebSite.Development
 
         private void ExecSQL(HttpContext context)
         {
+            if (SessionContext.Current == null)
+            {
+                context.Response.StatusCode = 403;
+                return;
+            }
             string sSQL = context.Request["sql"];
             GSqlDataAccess.ExecuteNonQuery(context.Request["conName"], sSQL);
             XmlDocument xDocConfig = new XmlDocument();
