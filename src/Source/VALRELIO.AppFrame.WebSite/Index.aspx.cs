@@ -26,8 +26,7 @@ namespace VALRELIO.AppFrame.WebSite
             iLang = contextUserToken.LangID;
             
             string sLoginID = "";
-            int iLangFlag = iLang;
-            switch (iLangFlag)
+            switch (iLang)
             {
                 case 9:
                     sDocumentTitle = "Braletor T6.0 developer platform frame";
