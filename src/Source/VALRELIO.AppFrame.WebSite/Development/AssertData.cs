@@ -38,7 +38,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                 } 
                 foreach (DictionaryEntry item in htParameter)
                 {
-                    strResult = strResult.Replace(string.Format("{0}", item.Key.ToString()), item.Value.ToString());
+                    strResult = strResult.Replace(item.Key.ToString(), item.Value.ToString());
                 } 
                 if (strResult == strTemp)
                 {
@@ -137,7 +137,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                             foreach (DataRow dr in ds.Tables[0].Rows)
                             {
                                 Hashtable htCollEntrys = new Hashtable();
-                                bool strCollEntryExist = false;
+                                bool bCollEntryExist = false;
                                 foreach (DataRow drOrg in dsOrg.Tables[0].Rows)
                                 {
                                     if (drOrg[strKeyName].ToString() == dr[strKeyName].ToString())
@@ -161,11 +161,11 @@ namespace VALRELIO.AppFrame.WebSite.Development
                                         {
                                             htDrAdds.Add(dr[strKeyName].ToString(), htCollEntrys);  
                                         }
-                                        strCollEntryExist = true;
+                                        bCollEntryExist = true;
                                         break;
                                     }
                                 }
-                                if (!strCollEntryExist)
+                                if (!bCollEntryExist)
                                 {
                                     for (int j = 0; j < ds.Tables[0].Columns.Count; j++)
                                     {
@@ -635,18 +635,18 @@ namespace VALRELIO.AppFrame.WebSite.Development
 
                             if (bRecordModified && htEntrys.Count > 0 && htRecord.ContainsKey("-1"))
                             {
-                                Hashtable htNotCheched = (Hashtable)htRecord["-1"];
-                                foreach (DictionaryEntry item in htNotCheched)
+                                Hashtable htNotChecked = (Hashtable)htRecord["-1"];
+                                foreach (DictionaryEntry item in htNotChecked)
                                 {
                                     if (!htChecked.ContainsKey(item.Key))
                                     {
-                                        List<string> NotNull_Default = (List<string>)htNotCheched[item.Key];
+                                        List<string> NotNull_Default = (List<string>)htNotChecked[item.Key];
 
                                         if (htEntrys.ContainsKey(item.Key))
                                         {   
                                             if (string.IsNullOrEmpty(NotNull_Default[0]))
                                             {
-                                                string Default = (string)NotNull_Default[1];
+                                                string Default = NotNull_Default[1];
                                                 List<string> Org_Current 
                                                     = (List<string>)htEntrys[item.Key];
                                                 string Current = Org_Current[1];
