@@ -107,7 +107,7 @@ namespace VALRELIO.AppFrame.WebSite.Development
                 if (xdev.GetAttribute("value") == devConfig)
                 {
                     xdev.SetAttribute("selected", "1");
-                    bool bExist = true;
+                    bool bNotExist = true;
                     XmlNodeList xuserInfos = xdev.SelectNodes("user");
                     for (int j = 0; j < xuserInfos.Count; j++)
                     {
@@ -123,11 +123,11 @@ namespace VALRELIO.AppFrame.WebSite.Development
                         userInfo.RemoveAttribute("selected");
                         if (userInfo.GetAttribute("value").ToUpper() == sUserCode.ToUpper())
                         {
-                            bExist = false;
+                            bNotExist = false;
                             userInfo.SetAttribute("selected", "1");
                         }
                     }
-                    if (bExist)
+                    if (bNotExist)
                     {
                         bIISReset = true;
                         XmlElement xuserInfo = xDocConfig.CreateElement("user");
@@ -288,9 +288,9 @@ namespace VALRELIO.AppFrame.WebSite.Development
         private void GetWorkflowParticipator(HttpContext context)
         {
             string sSQL = "SELECT Count(*) AS F_COUNT FROM T_ORG_USER WHERE F_STATE=0";            
-            DataSet det = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
+            DataSet ds = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
             
-            int iCount = int.Parse(det.Tables[0].Rows[0]["F_COUNT"].ToString())+1;
+            int iCount = int.Parse(ds.Tables[0].Rows[0]["F_COUNT"].ToString())+1;
 
             string testCaseFileName = context.Server.MapPath(".") + Path.DirectorySeparatorChar + context.Request["testCaseFileName"];         
             XmlDocument xDocTestCase = new XmlDocument();
@@ -334,8 +334,8 @@ namespace VALRELIO.AppFrame.WebSite.Development
 
                             sSQL = string.Format("SELECT TOP 1 OFFSET {0} F_CODE FROM T_ORG_USER WHERE F_STATE=0 ORDER BY F_USER_ID", RandKey);
                             sGlobalSQL = sSQL;
-                            det = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
-                            participator.SetAttribute("destUserCode", det.Tables[0].Rows[0]["F_CODE"].ToString());
+                            ds = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
+                            participator.SetAttribute("destUserCode", ds.Tables[0].Rows[0]["F_CODE"].ToString());
                         }
                         else
                         {
@@ -414,13 +414,13 @@ namespace VALRELIO.AppFrame.WebSite.Development
         private void GetUserName(HttpContext context)
         {
             string sSQL = string.Format("SELECT F_NAME FROM T_ORG_USER WHERE F_CODE='{0}'", (context.Request["userCode"] ?? "").Replace("'", "''"));            
-            DataSet det = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
+            DataSet ds = GSqlDataAccess.SelectDataSet("valrelio_org", sSQL);
             XmlDocument xDocConfig = new XmlDocument();
             XmlDeclaration xDeclaration = xDocConfig.CreateXmlDeclaration("1.0", "utf-8", null);
             xDocConfig.AppendChild(xDeclaration);
             xDocConfig.AppendChild(xDocConfig.CreateElement("Result"));
             XmlElement root = xDocConfig.DocumentElement;
-            root.SetAttribute("userName", det.Tables[0].Rows[0]["F_NAME"].ToString());
+            root.SetAttribute("userName", ds.Tables[0].Rows[0]["F_NAME"].ToString());
             context.Response.ContentType = "text/xml;charset=utf-8";
             xDocConfig.Save(context.Response.OutputStream);
             context.Response.OutputStream.Flush();
